@@ -32,6 +32,7 @@ namespace AlneVia
 
         private async void OnInitialized(object sender, EventArgs e)
         {
+            RenneTec.ObsalinApi.EApiLibrariesInitialize();
             ObsalinReportingServerUrl = RenneTec.ObsalinApi.getObsalinReportingServerUrl();
             reportInterval = RenneTec.ObsalinApi.getReportInterval();
             refreshInterval = RenneTec.ObsalinApi.getRefreshInterval();
@@ -53,10 +54,6 @@ namespace AlneVia
             g_timerReport.Tick += new EventHandler(OnTimerReport);
             g_timerReport.Interval = TimeSpan.FromMinutes(reportInterval);
             g_timerReport.Start();
-
-            // This runs only after the first report has been awaited and both timers started, so
-            // that first report is read before the libraries are initialized.
-            RenneTec.ObsalinApi.EApiLibrariesInitialize();
         }
 
         private void OnTimerRefresh(object sender, EventArgs e)
