@@ -69,18 +69,8 @@ int32_t ObsalinGetMonitorByScreenIndex(int nScreenIndex, MONITOR *m)
 {
     if (!valid_screen(nScreenIndex)) return 0;
     memset(m, 0, sizeof *m);
-    m->nMonitorIndex = nScreenIndex;
-    m->nObsalinMonitorNumber = nScreenIndex + 1;
-    m->isPrimary = nScreenIndex == 0;
-    m->x = nScreenIndex * 1920;
-    m->width = 1920;
-    m->height = 1080;
-    m->scale = 100;
     memcpy(m->edid_edid_manufature, "OBS", 3);
-    strcpy((char *)m->edid_display_name, "OB2201L");
-    m->edid_numeric_sn = 1000 + nScreenIndex;
-    m->edid_mon_size = 546;
-    m->edid_prod_code = 0x2201;
+    m->edid_mon_size = 546; /* millimetres */
     m->edid_make_year = 2023;
     m->edid_make_week = 14;
     return 1;
