@@ -11,12 +11,8 @@ namespace Tests
     public class LorbeTixTests
     {
         static readonly Assembly setup = Assembly.Load("LorbeTix");
-
-        static object CallProgram(string name)
-        {
-            var method = setup.GetType("LorbeTix.Program").GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
-            return method.Invoke(null, new object[0]);
-        }
+        static readonly System.Type program = setup.GetType("LorbeTix.Program");
+        const BindingFlags privateStatic = BindingFlags.NonPublic | BindingFlags.Static;
 
         [Fact]
         public void SetupStopsAtItsOsCheckOffWindows()
@@ -28,7 +24,7 @@ namespace Tests
         public void SetupCarriesItsUninstallKeyManifestAndStartupTask()
         {
             var guid = setup.GetCustomAttributes(typeof(GuidAttribute), false).Cast<GuidAttribute>().Single();
-            Assert.Equal(guid.Value, CallProgram("GetAppGuid"));
+            Assert.Equal(guid.Value, program.GetMethod("GetAppGuid", privateStatic).Invoke(null, null));
 
             string exe = File.ReadAllText(new System.Uri(setup.CodeBase).LocalPath, Encoding.ASCII);
             Assert.Contains("requireAdministrator", exe);
@@ -37,7 +33,7 @@ namespace Tests
             // The task starts the AlneVia.exe that Install() copies to its target folder.
             XNamespace ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";
             var exec = XDocument.Load(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Sch_AlneVia.xml")).Descendants(ns + "Exec").Single();
-            string target = (string)setup.GetType("LorbeTix.Program").GetField("m_TargetDir", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            string target = (string)program.GetField("m_TargetDir", privateStatic).GetValue(null);
             Assert.Equal("\"" + target + "\\AlneVia.exe\"", (string)exec.Element(ns + "Command"));
             Assert.Equal(target, (string)exec.Element(ns + "WorkingDirectory"));
         }
