@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using RenneTec;
 using SyvoLor;
 using Xunit;
@@ -84,7 +85,7 @@ namespace Tests
             Assert.Equal("50", ObsalinApi.getMonitorBacklightLevel(0));
             Assert.Equal("77", ObsalinApi.getMonitorBacklightHours());
 
-            // Without them: -1, and the video library's brightness and backlight on-time.
+            // Without them: -1, and the video library's brightness and backlight on-time (425 min).
             Environment.SetEnvironmentVariable("OBSALIN_EAPI_FAIL", "1");
             Assert.NotEqual(0u, ObsalinApi.EApiLibrariesInitialize());
             Assert.Equal(-1, ObsalinApi.getCpuTemp());
@@ -93,7 +94,7 @@ namespace Tests
             Assert.Equal(-1, ObsalinApi.getDcInputVoltage());
             Assert.Equal(-1, ObsalinApi.getCmosBatteryVoltage());
             Assert.Equal("80", ObsalinApi.getMonitorBacklightLevel(0));
-            Assert.Equal("425", ObsalinApi.getMonitorBacklightHours());
+            Assert.Equal("7", ObsalinApi.getMonitorBacklightHours());
         }
 
         // Runs action in a new empty current folder and gives back that folder.
@@ -116,8 +117,9 @@ namespace Tests
         [Fact]
         public void LogWritesToFileOrEventLog()
         {
-            string folder = InTempFolder(() => { Log.init(false); Log.w("touch count {0}", 42); });
-            string line = Assert.Single(LogLines(folder));
+            string folder = InTempFolder(() => { Log.init(false); Log.w("touch count {0}", 42); Thread.Sleep(1100); Log.i("later"); });
+            Assert.Single(Directory.GetFiles(folder, "*.log"));   // one file, not one per second
+            string line = LogLines(folder)[0];
             Assert.Matches(new Regex(@"^WARN \d{8} \d\d:\d\d:\d\d\.\d{3}: touch count 42$"), line);
 
             string events = Path.Combine(folder, "events");

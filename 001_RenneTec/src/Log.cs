@@ -25,10 +25,8 @@ namespace RenneTec
                 {
                     String LogFolder = Directory.GetCurrentDirectory();
                     String ModName = AppDomain.CurrentDomain.FriendlyName;
-                    // The file name is stamped to the second with a 12-hour clock and no AM/PM, so
-                    // each call in a new second starts a new file, and 01:00 and 13:00 share a
-                    // name.
-                    String LogFile = Path.Combine(LogFolder, ModName + DateTime.Now.ToLocalTime().ToString("yyyyMMdd-hhmmss") + ".log");
+                    // The file name is stamped with the day, so each day's lines share one file.
+                    String LogFile = Path.Combine(LogFolder, ModName + DateTime.Now.ToLocalTime().ToString("yyyyMMdd") + ".log");
                     DateTime tm = DateTime.Now.ToLocalTime();
                     // Lines end in a bare "\n", not Environment.NewLine; a null fmt or mismatched
                     // placeholders throw here and are only traced.
@@ -59,10 +57,12 @@ namespace RenneTec
             else
                 EventLog.CreateEventSource(sourceName, loggerName);
             // write to event log
-            EventLog eventLog = new EventLog();
-            eventLog.Source = sourceName;
-            eventLog.Log    = loggerName;
-            eventLog.WriteEntry(String.Format(fmt, args), level, eventID, categoryID);
+            using (EventLog eventLog = new EventLog())
+            {
+                eventLog.Source = sourceName;
+                eventLog.Log    = loggerName;
+                eventLog.WriteEntry(String.Format(fmt, args), level, eventID, categoryID);
+            }
         }
 
         /// <summary>
