@@ -45,7 +45,7 @@ namespace Tests
             Thread.Sleep(10);   // a2 is the newer report of KIOSK-A
             Report a2 = ReportOf("KIOSK-A"), b1 = ReportOf("KIOSK-B");
             foreach (var rpt in new[] { a1, a2, b1 })
-                await ObsalinApi.Post(url, rpt);
+                Assert.True(await ObsalinApi.Post(url, rpt));
 
             await ObsalinApi.ClientGetDbReportCount(url);
             Assert.Equal(3, ObsalinApi.m_nReportCount);
@@ -94,7 +94,7 @@ namespace Tests
             string folder = ObsalinApiTests.InTempFolder(() =>
             {
                 Log.init(false);
-                ObsalinApi.Post("http://localhost:9/", ReportOf("KIOSK-D")).Wait();
+                Assert.False(ObsalinApi.Post("http://localhost:9/", ReportOf("KIOSK-D")).Result);
             });
             Assert.Contains(ObsalinApiTests.LogLines(folder), line => line.StartsWith("WARN ") && line.Contains("Post(): failed"));
         }

@@ -278,10 +278,9 @@ namespace RenneTec
                             monInfo += "Year:" + m.edid_make_year.ToString() + " \n";
                             monInfo += "Week:" + m.edid_make_week.ToString() + " \n";
                             // edid_mon_size is divided by 25.4, which converts millimetres to
-                            // inches. Adding 0.05 before formatting to "0.0" pushes values at the
-                            // rounding boundary upward. For example, 546 gives 21.5 + 0.05, which
-                            // formats as "21.5".
-                            monInfo += "Size:" + ((double)m.edid_mon_size / 25.4 + 0.05).ToString("0.0") + " \n";
+                            // inches, and formatting to "0.0" rounds it. For example, 546 gives
+                            // 21.496, which formats as "21.5".
+                            monInfo += "Size:" + ((double)m.edid_mon_size / 25.4).ToString("0.0") + " \n";
                         }
                     }catch (NullReferenceException e1) { MessageBox.Show(e1.Message); }
                     // The firmware, part number, serial, power and humidity queries run even when
@@ -559,12 +558,12 @@ namespace RenneTec
                     int nDisplayCount = ObsalinGetScreenCount();
                     for (int nScreenIndex = 0; nScreenIndex < nDisplayCount; ++nScreenIndex)
                     {
-                        // This path reports the raw backlight on-time value. The EcIo path above
-                        // reports hours, so the two paths may not use the same unit.
+                        // The display library counts the backlight on-time in minutes; like the
+                        // EcIo path above, it is reported in whole hours.
                         ret = ObsalinVideoGetOnTime(nScreenIndex, ref totalOnTime, ref backlightOnTime);
                         if (ret == EAPI_STATUS_SUCCESS)
                         {
-                            backlightHours = backlightOnTime.ToString();  // OnTime = 475 minutes, BackLightOnTime = 425 minutes (ObsalinControlPannel Monitor47 above there)
+                            backlightHours = (backlightOnTime / 60).ToString();  // OnTime = 475 minutes, BackLightOnTime = 425 minutes (ObsalinControlPannel Monitor47 above there)
                             break;  // assuming only display-1 is backlight, other displays are just monitor and usually no fixed backlight.
                                     // ObsalinMyTouch.dll: display#1 is "DISPLAY-PRIMARY" only.
                                     // Display-2, 3, etc when attached are not an actual backlight
@@ -962,21 +961,30 @@ namespace RenneTec
 
         #region ObsalinReport(Server) Web/Rest API Functions
 
+        private static readonly Dictionary<string, HttpClient> m_Clients = new Dictionary<string, HttpClient>();
+
         private static HttpClient initClient(string ServerUrl)
         {
-            HttpClient client = new HttpClient();
-            client.BaseAddress = new Uri(ServerUrl);
-            client.DefaultRequestHeaders.Accept.Clear();
-            client.Timeout = TimeSpan.FromSeconds(600); // set to large value
+            // One client per server URL is made on first use and shared by all later calls.
+            lock (m_Clients)
+            {
+                HttpClient client;
+                if (m_Clients.TryGetValue(ServerUrl, out client)) return client;
+                client = new HttpClient();
+                client.BaseAddress = new Uri(ServerUrl);
+                client.DefaultRequestHeaders.Accept.Clear();
+                client.Timeout = TimeSpan.FromSeconds(600); // set to large value
 
-            // HTTP-Basic-Authentication support
-            client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            // Encoding.Default uses the machine's ANSI code page when it produces the credential
-            // bytes.
-            string authenticationString = Convert.ToBase64String(Encoding.Default.GetBytes("REPORT_CLIENT_USER:REPORT_CLIENT_PASSWORD"));
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authenticationString);
+                // HTTP-Basic-Authentication support
+                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                // Encoding.Default uses the machine's ANSI code page when it produces the credential
+                // bytes.
+                string authenticationString = Convert.ToBase64String(Encoding.Default.GetBytes("REPORT_CLIENT_USER:REPORT_CLIENT_PASSWORD"));
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authenticationString);
 
-            return client;
+                m_Clients[ServerUrl] = client;
+                return client;
+            }
         }
 
         public static async Task ClientGetDbReportCount(string ServerUrl)
@@ -1203,23 +1211,26 @@ namespace RenneTec
         /// </summary>
         /// <param name="rpt"></param>
         /// <returns></returns>
-        public static async Task Post(string ServerUrl, Report rpt)
+        public static async Task<bool> Post(string ServerUrl, Report rpt)
         {
             HttpClient client = initClient(ServerUrl);
-            // Post failures are only logged, never shown to the user. The response status is not
-            // inspected.
+            // Post failures, an error status included, are only logged, never shown to the user;
+            // the result tells whether the server took the report.
             try
             {   // REST API, return null.
                 HttpResponseMessage response = await client.PostAsJsonAsync("api/Report/" + ObsalinApi.getReportFormat(), rpt);
                 if (response.IsSuccessStatusCode)
                 {
+                    return true;
                 }
                 // redirect the stderr to Error Log but do not show any error popups in production
+                Log.w("Post(): failed with StatusCode = {0}, ReasonPhrase: {1}", response.StatusCode, response.ReasonPhrase);
             }
             catch (System.Threading.Tasks.TaskCanceledException tce) { Log.w("Post(): failed with TaskCanceledException, err={0}", tce.Message); }
             catch (HttpRequestException httpe) { Log.w("Post(): failed with HttpRequestException, err={0}", httpe.Message); }
             catch (ArgumentException ae) { Log.w("Post(): failed with ArgumentException (server may not be running) with err: {0}", ae.Message); }
             catch (Exception e) { Log.w("Post(): failed with Exception (server may not be running) with err: {0}", e.Message); }
+            return false;
         }
 
         public static async Task DeleteComputer(string ServerUrl, string ComputerSn)
