@@ -71,14 +71,20 @@ namespace AlneVia
 
         private async void OnTimerReport(object sender, EventArgs e)
         {
-            var rpt = RenneTec.ObsalinApi.getReport();
-            if (rpt != null)
+            try
             {
-                ulong n = 0;
-                // The touch counter is reset before the post completes, so a failed post still
-                // loses the counts already read.
-                RenneTec.ObsalinApi.setTouchCount(n);
-                await RenneTec.ObsalinApi.Post(ObsalinReportingServerUrl, rpt);
+                var rpt = RenneTec.ObsalinApi.getReport();
+                if (rpt != null)
+                {
+                    ulong n = 0;
+                    // The touch counter is reset only once the server took the report, so a
+                    // failed post keeps the counts for the next one.
+                    if (await RenneTec.ObsalinApi.Post(ObsalinReportingServerUrl, rpt))
+                        RenneTec.ObsalinApi.setTouchCount(n);
+                }
+            }
+            catch (Exception)
+            {
             }
         }
     }
