@@ -207,7 +207,8 @@ namespace LorbeTix
 			RegistryKey uninstallRegKey = Registry.LocalMachine.OpenSubKey(m_UninstallerRegPath, true);
 			// The subkey name must match the one CreateUninstaller wrote, both coming from the
 			// assembly's GuidAttribute.
-			uninstallRegKey.DeleteSubKey(GetAppGuid());
+			uninstallRegKey.DeleteSubKey(GetAppGuid(), false);
+			uninstallRegKey.Close();
 
 			Console.WriteLine("Uninstall(): Delete scheduled task for running the client app...");
 			Process.Start("SchTasks.exe", "/DELETE /TN \"Sch_AlneVia\" /F");
@@ -336,7 +337,7 @@ namespace LorbeTix
             var ver = Environment.OSVersion.Version;
 
             Console.WriteLine("IsWindows10_OrNewer: OS version: {0}.{1}.{2}.{3}",
-                ver.Major, ver.Minor, ver.MajorRevision, ver.MinorRevision);
+                ver.Major, ver.Minor, ver.Build, ver.Revision);
 
             // Without a manifest declaring Windows 10 compatibility, OSVersion can report 6.2 on
             // Windows 10, which this check would reject.
