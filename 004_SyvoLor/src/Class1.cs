@@ -63,8 +63,9 @@ namespace SyvoLor
                 + "f" + rpt.TimeZone + "8" + rpt.DcInputVoltage + "g" + rpt.CpuFan2Speed + "x" + rpt.ComputerModel
                 + "^" + rpt.MonitorBacklightLevel + "a" + rpt.Status + "&";
 
-            var sha1 = new System.Security.Cryptography.SHA1Managed();
-            var hashBytes = sha1.ComputeHash(Encoding.UTF8.GetBytes(data));
+            byte[] hashBytes;
+            using (var sha1 = new System.Security.Cryptography.SHA1Managed())
+                hashBytes = sha1.ComputeHash(Encoding.UTF8.GetBytes(data));
             string hashStr = string.Concat(hashBytes.Select(b => b.ToString("X2")));
             // 7th char <=> 15th char
             char[] ch = hashStr.ToCharArray();
