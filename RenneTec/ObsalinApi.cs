@@ -177,12 +177,12 @@ namespace RenneTec
 
         public static string getOsVersion()
         {
-            ManagementObjectSearcher osName = new ManagementObjectSearcher("SELECT Caption, Version FROM Win32_OperatingSystem");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption, Version FROM Win32_OperatingSystem");
             string name = "";
             string version = "";
             try
             {
-                foreach (ManagementObject os in osName.Get())
+                foreach (ManagementObject os in searcher.Get())
                 {
                     name = os["Caption"].ToString();
                     version = os["Version"].ToString();
@@ -203,11 +203,10 @@ namespace RenneTec
         public static string getFileVer(String file)
         {
             FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(file);
-            String ifv = fvi.FileMajorPart.ToString() + "." +
+            return fvi.FileMajorPart.ToString() + "." +
                   fvi.FileMinorPart.ToString() + "." +
                   fvi.FileBuildPart.ToString() + "." +
                   fvi.FilePrivatePart.ToString();
-            return ifv;
         }
 
         public static string getTouchDriverVersion()
@@ -230,7 +229,7 @@ namespace RenneTec
                 // The buffer holds 2048 chars but the native side is told 2047 bytes, which leaves
                 // room to spare. The return value is ignored, so a failed call yields whatever the
                 // builder holds, which may be "".
-                uint index = ObsalinGetUsbDeviceList(sb, 2047);
+                ObsalinGetUsbDeviceList(sb, 2047);
                 string list = sb.ToString();
                 // Only screen 0 is checked for emulation mode. When it is set, the first matching
                 // product id is rewritten to a marked id (trailing '*'), and the else-if means at
@@ -280,7 +279,7 @@ namespace RenneTec
                             // edid_mon_size is divided by 25.4, which converts millimetres to
                             // inches, and formatting to "0.0" rounds it. For example, 546 gives
                             // 21.496, which formats as "21.5".
-                            monInfo += "Size:" + ((double)m.edid_mon_size / 25.4).ToString("0.0") + " \n";
+                            monInfo += "Size:" + (m.edid_mon_size / 25.4).ToString("0.0") + " \n";
                         }
                     }catch (NullReferenceException e1) { MessageBox.Show(e1.Message); }
                     // The firmware, part number, serial, power and humidity queries run even when
@@ -330,7 +329,7 @@ namespace RenneTec
                         // Only the low 16 bits of the VCP 0xB4 value are used, read as hundredths.
                         // For example, 0x00010FA0 gives 0x0FA0 = 4000, which is reported as 40.
                         currValue = currValue & 0x0000FFFF;
-                        power = (double)currValue / (double)100;
+                        power = (double)currValue / 100;
                         monInfo += "ObsalinPower:" + power.ToString() + " \n";
                     }
                     else
@@ -395,9 +394,9 @@ namespace RenneTec
                 {
                     // Only the first processor is read, which is why the loop breaks. A null
                     // processorID gives "".
-                    var temp = mo.Properties["processorID"].Value;
-                    if (temp != null) 
-                        sn = mo.Properties["processorID"].Value.ToString();
+                    var processorId = mo.Properties["processorID"].Value;
+                    if (processorId != null) 
+                        sn = processorId.ToString();
                     else sn = "";
                     break;
                 }
@@ -420,8 +419,7 @@ namespace RenneTec
                 ManagementObject mo = moc.OfType<ManagementObject>().FirstOrDefault();
                 // If there is no Win32_BIOS instance or the serial is null, this throws and the
                 // catch returns "".
-                var tmp = mo.Properties["SerialNumber"].Value.ToString();
-                var sn = tmp.Replace("\0", string.Empty);
+                var sn = mo.Properties["SerialNumber"].Value.ToString().Replace("\0", string.Empty);
                 if (sn.Length > 63) sn = sn.Substring(0,63);
 
                 // Some BIOSes return a placeholder serial. When Report rejects it, the CPU
@@ -442,8 +440,7 @@ namespace RenneTec
                 ManagementClass mc = new ManagementClass("Win32_ComputerSystemProduct");
                 ManagementObjectCollection moc = mc.GetInstances();
                 ManagementObject mo = moc.OfType<ManagementObject>().FirstOrDefault();
-                var tmp = mo.Properties["Name"].Value.ToString();
-                var name = tmp.Replace("\0", string.Empty);
+                var name = mo.Properties["Name"].Value.ToString().Replace("\0", string.Empty);
                 if (name.Length > 63) name = name.Substring(0, 63);
 
                 return name;
@@ -491,13 +488,11 @@ namespace RenneTec
 
         public static string getComputerOnHours()
         {
-            string hours = "-1";
             ulong tick = GetTickCount64();
             // GetTickCount64 counts milliseconds since boot. Integer division by 3,600,000 gives
             // whole hours, so 5,400,000 ms reports as "1".
             tick /= (60 * 60 * 1000);
-            hours = tick.ToString();
-            return hours;
+            return tick.ToString();
         }
 
         public static string getComputerName()
@@ -520,15 +515,14 @@ namespace RenneTec
 
         public static string getTimeZone()
         {
-            System.TimeZone tz = System.TimeZone.CurrentTimeZone;
-            return tz.StandardName;
+            return System.TimeZone.CurrentTimeZone.StandardName;
         }
 
         public static string getMonitorBacklightHours()
         {
             string backlightHours = "-1";
             UInt32 ret = 0;
-            StringBuilder ollBuffer = new StringBuilder(255);
+            StringBuilder panelTimeBuffer = new StringBuilder(255);
             UInt32 lenBuffer = 255;
             UInt32 totalOnTime = 0;
             UInt32 backlightOnTime = 0;
@@ -537,20 +531,20 @@ namespace RenneTec
             {
                 if (bEapiLibraryInitialized)   // EApiLibraries already initialized not via EApi.exe 
                 {
-                    ret = EcIoGetString(ECIO_ID_PANEL_ON_TIME, ollBuffer, ref lenBuffer);
+                    ret = EcIoGetString(ECIO_ID_PANEL_ON_TIME, panelTimeBuffer, ref lenBuffer);
                     if(ret == EAPI_STATUS_SUCCESS)
                     {                        
                         // The panel on-time string is expected as "days:hours". For example,
                         // "3:05" gives 3*24 + 5 = 77 hours. A string with no ':' or non-numeric
                         // parts throws, and the catch returns "-1".
-                        string panelTime = ollBuffer.ToString();
+                        string panelTime = panelTimeBuffer.ToString();
                         var t_split = panelTime.Split(':');
                         var str_days = t_split[0].Trim();
                         var str_hours = t_split[1].Trim();
                         var onDays = System.Convert.ToInt32(str_days);
-                        var onHous = System.Convert.ToInt32(str_hours);
-                        onHous += (onDays * 24);
-                        backlightHours = onHous.ToString();
+                        var onHours = System.Convert.ToInt32(str_hours);
+                        onHours += (onDays * 24);
+                        backlightHours = onHours.ToString();
                     }
                 } 
                 else
@@ -592,7 +586,7 @@ namespace RenneTec
                         // a rounded percentage. For example, 128 gives 128/255*100 + 0.5 = 50.69,
                         // which truncates to 50. If that call fails, the code falls through to the
                         // display-library and WMI paths below.
-                        backlight = (UInt32)(((double)backlight / (double)255) * 100 + 0.5);
+                        backlight = (UInt32)(((double)backlight / 255) * 100 + 0.5);
                         return backlight.ToString();
                     }
                 }
@@ -695,16 +689,16 @@ namespace RenneTec
         {
             int cpuFan2Speed = -1;
             UInt32 ret = 0;
-            UInt32 temperature = 0;
+            UInt32 fanSpeed = 0;
 
             try
             {
                 if (bEapiLibraryInitialized)
                 {
-                    ret = EApiBoardGetValue(EAPI_ID_HWMON_FAN_CPU2, ref temperature);
+                    ret = EApiBoardGetValue(EAPI_ID_HWMON_FAN_CPU2, ref fanSpeed);
                     if (ret == EAPI_STATUS_SUCCESS)
                     {
-                        cpuFan2Speed = System.Convert.ToInt32(temperature);
+                        cpuFan2Speed = System.Convert.ToInt32(fanSpeed);
                     }
                 }
             }
@@ -722,16 +716,16 @@ namespace RenneTec
         {
             double dcInVolt = -1;
             UInt32 ret = 0;
-            UInt32 temperature = 0;
+            UInt32 milliVolts = 0;
 
             try
             {
                 if (bEapiLibraryInitialized)
                 {
-                    ret = EApiBoardGetValue(EAPI_ID_HWMON_VOLTAGE_12V, ref temperature);
+                    ret = EApiBoardGetValue(EAPI_ID_HWMON_VOLTAGE_12V, ref milliVolts);
                     if (ret == EAPI_STATUS_SUCCESS)
                     {
-                        dcInVolt = ((double)temperature) / 1000;
+                        dcInVolt = ((double)milliVolts) / 1000;
                     }
                 }
             }
@@ -743,16 +737,16 @@ namespace RenneTec
         {
             double cmosVolt = -1;
             UInt32 ret = 0;
-            UInt32 temperature = 0;
+            UInt32 milliVolts = 0;
 
             try
             {
                 if (bEapiLibraryInitialized)
                 {
-                    ret = EApiBoardGetValue(EAPI_ID_HWMON_VOLTAGE_VBAT, ref temperature);
+                    ret = EApiBoardGetValue(EAPI_ID_HWMON_VOLTAGE_VBAT, ref milliVolts);
                     if (ret == EAPI_STATUS_SUCCESS)
                     {
-                        cmosVolt = ((double)temperature) / 1000;
+                        cmosVolt = ((double)milliVolts) / 1000;
                     }
                 }
             }
@@ -799,8 +793,7 @@ namespace RenneTec
 		public static int getReportInterval()
         {
             // A missing key makes Convert.ToInt32(null) return 0. Non-numeric text throws.
-            int nInterval = System.Convert.ToInt32(ConfigurationManager.AppSettings["ReportIntervalInMinutes"]);
-            return nInterval;
+            return System.Convert.ToInt32(ConfigurationManager.AppSettings["ReportIntervalInMinutes"]);
         }
 
         public static string getReportFormat()
@@ -811,14 +804,12 @@ namespace RenneTec
         }
         public static int getRefreshInterval()
         {
-            int nInterval = System.Convert.ToInt32(ConfigurationManager.AppSettings["RefreshIntervalInMinutes"]);
-            return nInterval;
+            return System.Convert.ToInt32(ConfigurationManager.AppSettings["RefreshIntervalInMinutes"]);
         }
 
         public static string getObsalinReportingServerUrl()
         {
-            string strUrl = ConfigurationManager.AppSettings["ObsalinReportingServerUrl"];
-            return strUrl;
+            return ConfigurationManager.AppSettings["ObsalinReportingServerUrl"];
         }
         #endregion
 
@@ -832,10 +823,10 @@ namespace RenneTec
                 // EAPI_STATUS_INITIALIZED means another process already initialized the library.
                 // That is treated as success so the board and EcIo readings are still enabled.
                 ret = EApiLibInitialize();  // either 0 or 0xfffffffe (already initialzied by EApi.exe)
-                if (ret == 0 || ret == EAPI_STATUS_INITIALIZED)
+                if (ret == EAPI_STATUS_SUCCESS || ret == EAPI_STATUS_INITIALIZED)
                 {
                     bEapiLibraryInitialized = true;
-                    ret = 0;
+                    ret = EAPI_STATUS_SUCCESS;
                 }
                 else
                 {
@@ -846,10 +837,10 @@ namespace RenneTec
                 // cleared even though EApi stayed initialized, so all readings behind the flag are
                 // disabled.
                 ret = EcIoInitialize();    // either 0 or 0xfffffffe (already initialzied by EApi.exe)
-                if (ret == 0 || ret == EAPI_STATUS_INITIALIZED)
+                if (ret == EAPI_STATUS_SUCCESS || ret == EAPI_STATUS_INITIALIZED)
                 {
                     bEapiLibraryInitialized = true;
-                    ret = 0;
+                    ret = EAPI_STATUS_SUCCESS;
                 }
                 else
                 {
@@ -867,10 +858,8 @@ namespace RenneTec
 
         public static UInt32 EApiLibrariesUnInitialize()
         {
-            UInt32 ret;
-            ret = EApiLibUnInitialize();
-            ret = EcIoUnInitialize();
-            return ret;
+            EApiLibUnInitialize();
+            return EcIoUnInitialize();
         }
 
         public static Report getReport()
