@@ -79,13 +79,9 @@ namespace SyvoLor
             ch[17] = tmpCh;
 
             // 4th char copied to 20th char
-            tmpCh = ch[19];
             ch[19] = ch[3];
-            ch[3] = ch[19];
 
-            string result = new string(ch);
-
-            return result;
+            return new string(ch);
         }
 
         public static string getDecoratedReportVerifier(Report rpt)
@@ -181,8 +177,7 @@ namespace SyvoLor
         {
             DateTime dt = DateTime.Now;
             dt = dt.ToLocalTime();
-            string isoTimestamp = dt.ToString("yyyy-MM-dd HH:mm:ss.fff");
-            return isoTimestamp;
+            return dt.ToString("yyyy-MM-dd HH:mm:ss.fff");
         }
     }
 
