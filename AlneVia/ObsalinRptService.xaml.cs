@@ -36,9 +36,6 @@ namespace AlneVia
             ObsalinReportingServerUrl = RenneTec.ObsalinApi.getObsalinReportingServerUrl();
             reportInterval = RenneTec.ObsalinApi.getReportInterval();
             refreshInterval = RenneTec.ObsalinApi.getRefreshInterval();
-            int _start = ObsalinReportingServerUrl.IndexOf("://");
-            int _end = ObsalinReportingServerUrl.LastIndexOf(":");
-            string _sUrl = _end > _start + 3 ? ObsalinReportingServerUrl.Substring(_start + 3, _end - _start - 3) : ObsalinReportingServerUrl;
 
             var rpt = RenneTec.ObsalinApi.getReport();
             if (rpt != null)
@@ -76,11 +73,10 @@ namespace AlneVia
                 var rpt = RenneTec.ObsalinApi.getReport();
                 if (rpt != null)
                 {
-                    ulong n = 0;
                     // The touch counter is reset only once the server took the report, so a
                     // failed post keeps the counts for the next one.
                     if (await RenneTec.ObsalinApi.Post(ObsalinReportingServerUrl, rpt))
-                        RenneTec.ObsalinApi.setTouchCount(n);
+                        RenneTec.ObsalinApi.setTouchCount(0);
                 }
             }
             catch (Exception)
