@@ -155,12 +155,12 @@ namespace LorbeTix
 			info.WindowStyle = ProcessWindowStyle.Hidden;
 			info.FileName = "cmd.exe";
 			info.Arguments = "/C TaskKill /IM AlneVia.exe /T /F";
-			Process pp = new Process();
-			pp.EnableRaisingEvents = true;
+			Process taskKillProc = new Process();
+			taskKillProc.EnableRaisingEvents = true;
 
-			pp.StartInfo = info;
-			pp.Start();
-			pp.WaitForExit();
+			taskKillProc.StartInfo = info;
+			taskKillProc.Start();
+			taskKillProc.WaitForExit();
 
 			// Gives the killed process tree time to release file handles before files in the
 			// target folder are overwritten or deleted.
@@ -181,7 +181,6 @@ namespace LorbeTix
 			// uninstall EAPI
 			Console.WriteLine("Uninstall(): Uninstall EAPI");
 			Process eapiProc = new Process();
-			eapiProc = new Process();
 			eapiProc.StartInfo.FileName = m_EapiSetup;
 			eapiProc.StartInfo.Arguments = "/x /s /v/qn";
 			eapiProc.EnableRaisingEvents = true;
@@ -255,8 +254,7 @@ namespace LorbeTix
             // Indexing [0] throws if the assembly carries no GuidAttribute; the GUID serves as the
             // stable uninstall key name.
             GuidAttribute attr = (GuidAttribute)assembly.GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), true)[0];
-            string guid = attr.Value.ToString();
-            return guid;
+            return attr.Value;
         }
         static void CreateUninstaller()
         {
